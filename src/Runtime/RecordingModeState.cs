@@ -1,0 +1,12 @@
+namespace NoTilesAnyMore.Runtime
+{
+    internal enum RecordingModeState
+    {
+        WaitingForPlayableContext,
+        Applying,
+        Active,
+        Restoring,
+        Disabled,
+        Faulted
+    }
+}

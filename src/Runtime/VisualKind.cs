@@ -1,0 +1,9 @@
+namespace NoTilesAnyMore.Runtime
+{
+    internal enum VisualKind
+    {
+        Track,
+        Planet,
+        Hud
+    }
+}
