@@ -37,6 +37,9 @@ public static class RDString
     {
         ["pauseMenu.settings.on"] = new[] { "On", "开" },
         ["pauseMenu.settings.off"] = new[] { "Off", "关" },
+        ["pauseMenu.settings.hitSounds"] = new[] { "Hit sounds", "打拍音效" },
+        ["pauseMenu.settings.showFps"] = new[] { "Show FPS", "显示帧率" },
+        ["pauseMenu.settings.vsync"] = new[] { "VSync", "垂直同步" },
     };
 
     public static bool isChinese =>

@@ -162,6 +162,7 @@ internal sealed class VisualSuppressionRegistry
         preHiddenRenderers.Clear();
         visitedFloors.Clear();
         suppressedEditorFloorSequenceIds.Clear();
+        taroLookupAttempted = false;
         trackRendererCount = 0;
         planetRendererCount = 0;
         hudRendererCount = 0;
