@@ -59,7 +59,7 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T[] FindObjectsOfType<T>() => GameObject.live.SelectMany(go => go.components.OfType<T>()).ToArray();
+        public static T[] FindObjectsOfType<T>() => GameObject.live.Where(go => go.activeSelf).SelectMany(go => go.components.OfType<T>()).ToArray();
 
         internal Object CloneObject()
         {
