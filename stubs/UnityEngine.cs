@@ -50,11 +50,11 @@ namespace UnityEngine
         {
             var copies = new Dictionary<Object, Object>();
             GameObject copy = original.CopyTree(copies);
-            foreach (Object o in copies.Values)
-                for (Type t = o.GetType(); o is Behaviour && t != typeof(Behaviour); t = t.BaseType)
+            foreach (Behaviour b in copies.Values.OfType<Behaviour>())
+                for (Type t = b.GetType(); t != typeof(Behaviour); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.GetValue(o) is Object target && copies.TryGetValue(target, out Object mapped))
-                            f.SetValue(o, mapped);
+                        if (f.GetValue(b) is Object target && copies.TryGetValue(target, out Object mapped))
+                            f.SetValue(b, mapped);
             copy.transform.SetParent(parent);
             return copy;
         }
