@@ -56,6 +56,12 @@ public class RecordingTests : ModHarness
         Assert.False(added.forceRenderingOff);
         Frames(1, 0.1f);
         Assert.True(added.forceRenderingOff);
+
+        // The glow the game hid itself is hidden by the rescan once the game shows it.
+        Renderer glow = scrLevelMaker.instance.listFloors[0].topGlow;
+        glow.forceRenderingOff = false;
+        Frames(2, 0.1f);
+        Assert.True(glow.forceRenderingOff);
     }
 
     [Fact]

@@ -326,7 +326,7 @@ internal sealed class VisualSuppressionRegistry
 
         if (preHiddenRenderers.TryGetValue(id, out var previousRenderer))
         {
-            if (ReferenceEquals(previousRenderer, renderer)) return;
+            if (ReferenceEquals(previousRenderer, renderer) && renderer.forceRenderingOff) return;
             preHiddenRenderers.Remove(id);
         }
 
