@@ -31,7 +31,6 @@ internal sealed class VisualSuppressionRegistry
         // Restore before switching generations.
         RestoreAll();
         generation = nextGeneration;
-        taroLookupAttempted = false;
     }
 
     public void SuppressAll(PlayableContext context)
