@@ -6,8 +6,6 @@ using UnityModManagerNet;
 using HarmonyLib;
 using TMPro;
 
-//in-game setting
-
 namespace NoTilesAnyMore.UI
 {
     /// <summary>
