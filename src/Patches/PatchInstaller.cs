@@ -51,7 +51,7 @@ namespace NoTilesAnyMore.Patches
                 & Patch(typeof(SettingsMenu), "Show", Type.EmptyTypes, native, null, "ShowPostfix")
                 & Patch(typeof(PauseSettingButton), "GetDescription", Type.EmptyTypes, native, null, "DescriptionPostfix");
             // Without every hook and field the native row stays off; the UMM panel still works.
-            if (nativeHooks && NativeSettingsIntegration.Initialize(out string detail))
+            if (nativeHooks && NativeSettingsIntegration.Initialize(out _))
                 NativeSettingsIntegration.Activate();
             else
                 NativeSettingsIntegration.Deactivate();

@@ -725,8 +725,7 @@ namespace NoTilesAnyMore.UI
         {
             if (!initialized)
             {
-                string detail;
-                Initialize(out detail);
+                Initialize(out _);
             }
             return available;
         }
