@@ -363,7 +363,7 @@ namespace NoTilesAnyMore.UI
                     // only when the general tab is the one being shown.
                     int selectedTab = GetInt(selectedTabField, menu, 0);
                     row.gameObject.SetActive(selectedTab == generalTabIndex);
-                    ((GeneralPauseButton)row).SetFocus(false);
+                    row.SetFocus(false);
                     RefreshRow(row);
                 }
                 catch
@@ -736,7 +736,7 @@ namespace NoTilesAnyMore.UI
         private static int GetInt(FieldInfo field, object instance, int fallback)
         {
             object value = field != null ? field.GetValue(instance) : null;
-            return value is int ? (int)value : fallback;
+            return value is int number ? number : fallback;
         }
 
         private static void ValidateField(
