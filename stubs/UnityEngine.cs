@@ -167,7 +167,7 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
 
         public Transform parent { get; private set; }
-        public Vector3 localScale = new Vector3(1f, 1f, 1f);
+        public Vector3 localScale = Vector3.one;
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
@@ -208,6 +208,8 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
+
+        public static Vector3 one => new Vector3(1f, 1f, 1f);
     }
 
     public static class Time

@@ -409,9 +409,9 @@ namespace NoTilesAnyMore.UI
             row.initialValue = Main.Settings.NoTilesRecordingMode;
 
             if (row.leftArrow != null)
-                row.leftArrow.transform.localScale = new Vector3(1f, 1f, 1f);
+                row.leftArrow.transform.localScale = Vector3.one;
             if (row.rightArrow != null)
-                row.rightArrow.transform.localScale = new Vector3(1f, 1f, 1f);
+                row.rightArrow.transform.localScale = Vector3.one;
             if (row.confirmText != null)
                 row.confirmText.gameObject.SetActive(false);
         }
