@@ -1,15 +1,10 @@
-using System.Collections.Generic;
-
 namespace NoTilesAnyMore.Diagnostics
 {
     /// <summary>
-    /// What the patch installer found: the targets it installed, and those missing or failed with
-    /// the reason.
+    /// What the patch installer found: whether each required group of patches is fully installed.
     /// </summary>
     internal sealed class CompatibilityDiagnostics
     {
-        public List<string> Installed { get; } = new List<string>();
-        public List<string> Missing { get; } = new List<string>();
         /// <summary>True only when every required lifecycle patch is installed.</summary>
         public bool LifecycleReady { get; set; }
         /// <summary>True only when every score-protection patch is installed.</summary>
@@ -17,8 +12,6 @@ namespace NoTilesAnyMore.Diagnostics
 
         public void Clear()
         {
-            Installed.Clear();
-            Missing.Clear();
             LifecycleReady = false;
             ScoreProtectionReady = false;
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using NoTilesAnyMore.Diagnostics;
@@ -9,14 +8,13 @@ namespace NoTilesAnyMore.Patches
 {
     /// <summary>
     /// Resolves every patch target with AccessTools, patches it, and records in the diagnostics
-    /// what is installed and what is missing. A group counts as ready only when every one of its
-    /// targets is installed.
+    /// which groups are ready; each missing target is warned about. A group counts as ready only
+    /// when every one of its targets is installed.
     /// </summary>
     internal sealed class PatchInstaller
     {
         private readonly Harmony harmony;
         private readonly CompatibilityDiagnostics diagnostics;
-        private readonly List<MethodBase> patchedTargets = new List<MethodBase>();
 
         public PatchInstaller(Harmony harmony, CompatibilityDiagnostics diagnostics)
         {
@@ -57,28 +55,27 @@ namespace NoTilesAnyMore.Patches
                 NativeSettingsIntegration.Deactivate();
         }
 
+        /// <summary>
+        /// The installer keeps nothing between calls: Harmony holds the patches, and Main removes
+        /// them with UnpatchAll.
+        /// </summary>
         public void Clear()
         {
-            patchedTargets.Clear();
         }
 
         private bool Patch(Type type, string method, Type[] parameters, Type patchType, string prefix, string postfix)
         {
-            string target = type.Name + "." + method;
             try
             {
                 MethodInfo original = AccessTools.Method(type, method, parameters);
                 if (original == null)
                     throw new MissingMethodException(type.FullName, method);
                 harmony.Patch(original, Hook(patchType, prefix), Hook(patchType, postfix));
-                patchedTargets.Add(original);
-                diagnostics.Installed.Add(target);
                 return true;
             }
             catch (Exception exception)
             {
-                diagnostics.Missing.Add(target + ": " + exception.Message);
-                Main.Warn("Patch target not installed: " + target + " (" + exception.Message + ")");
+                Main.Warn("Patch target not installed: " + type.Name + "." + method + " (" + exception.Message + ")");
                 return false;
             }
         }
